@@ -7,6 +7,7 @@ namespace Keyence.AR.VncClient
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Drawing;
+    using System.Drawing.Imaging;
     using System.Globalization;
     using System.IO;
     using System.Linq;
@@ -226,7 +227,7 @@ namespace Keyence.AR.VncClient
             lock (_imageLock)
             {
                 _image?.Dispose();
-                _image = new Bitmap(rect.Width / GetBinningRatio(), rect.Height / GetBinningRatio());
+                _image = new Bitmap(rect.Width / GetBinningRatio(), rect.Height / GetBinningRatio(), PixelFormat.Format24bppRgb);
                 _codes = new List<VncCodePosition>();
                 ImageRectangle = rect;
                 ImageArea = rect;
