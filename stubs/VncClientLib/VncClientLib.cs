@@ -130,10 +130,10 @@ namespace Keyence.AR.VncClient
                     return false;
                 }
 
-                _cancel = new CancellationTokenSource();
-                _tcp = new TcpClient();
-                _thread = new Thread(Run) { IsBackground = true, Name = "VncClientLib" };
-                _thread.Start(Tuple.Create(_tcp, _cancel));
+                var tcp = _tcp = new TcpClient();
+                var cancel = _cancel = new CancellationTokenSource();
+                _thread = new Thread(() => Run(tcp, cancel)) { IsBackground = true, Name = "VncClientLib" };
+                _thread.Start();
                 return true;
             }
         }
@@ -263,10 +263,8 @@ namespace Keyence.AR.VncClient
             }
         }
 
-        private void Run(object state)
+        private void Run(TcpClient tcp, CancellationTokenSource cancel)
         {
-            var tcp = ((Tuple<TcpClient, CancellationTokenSource>)state).Item1;
-            var cancel = ((Tuple<TcpClient, CancellationTokenSource>)state).Item2;
             var timeout = Timeout > 0 ? Timeout : DEFAULT_TIMEOUT;
             try
             {
