@@ -30,13 +30,14 @@ namespace ReaderStandIn
 
             var frames = args.Skip(1).Select(arg => arg.Split('@')).ToArray();
             var images = frames.Select(frame => new Bitmap(frame[0])).ToArray();
+            var corners = frames.Select(frame => frame.ElementAtOrDefault(1)).ToArray();
             var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0], CultureInfo.InvariantCulture));
             listener.Start();
             Console.WriteLine("listening on 127.0.0.1:{0}", args[0]);
             while (true)
             {
                 var client = listener.AcceptTcpClient();
-                new Thread(() => Serve(client, images, frames.Select(frame => frame.ElementAtOrDefault(1)).ToArray())) { IsBackground = true }.Start();
+                new Thread(() => Serve(client, images, corners)) { IsBackground = true }.Start();
             }
         }
 
