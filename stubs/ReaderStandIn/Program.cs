@@ -57,8 +57,7 @@ namespace ReaderStandIn
                         var words = request.Split(' ');
                         var wait = (next * FRAME_INTERVAL) - clock.ElapsedMilliseconds;
                         Thread.Sleep((int)Math.Max(0, wait));
-                        next++;
-                        var index = (next - 1) % images.Length;
+                        var index = next++ % images.Length;
                         byte[] data;
                         lock (images[index])
                         {
