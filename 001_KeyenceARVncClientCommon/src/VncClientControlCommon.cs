@@ -808,10 +808,12 @@ namespace Keyence.AR.VncClient.Common {
 
 		[Conditional("DEBUG")]
 		public static void PrintRectangle(string message, RectangleF rect) {
+			Debug.WriteLine(string.Format("{0} : {1}", message, rect));
 		}
 
 		[Conditional("DEBUG")]
 		public static void PrintPoint(string message, PointF point) {
+			Debug.WriteLine(string.Format("{0} : {1}", message, point));
 		}
 
 		#endregion

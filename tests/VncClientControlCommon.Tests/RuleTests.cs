@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Net;
 using Xunit;
 
@@ -109,6 +111,29 @@ namespace Keyence.AR.VncClient.Common.Tests
                 last.UnregisterHead();
                 Assert.False(client.Start());
             }
+        }
+
+        [Fact]
+        public void PrintCallsWriteTheMessageAndTheValueToTheDebugOutput()
+        {
+            var output = new StringWriter();
+            var listener = new TextWriterTraceListener(output);
+            Trace.Listeners.Add(listener);
+            try
+            {
+                VncClientControlCommon.PrintRectangle("view", new RectangleF(1, 2, 3, 4));
+                VncClientControlCommon.PrintPoint("click", new PointF(5, 6));
+                listener.Flush();
+            }
+            finally
+            {
+                Trace.Listeners.Remove(listener);
+            }
+
+            var lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(2, lines.Length);
+            Assert.Matches("view.*1.*2.*3.*4", lines[0]);
+            Assert.Matches("click.*5.*6", lines[1]);
         }
     }
 }
