@@ -244,8 +244,10 @@ namespace Keyence.AR.VncClient.Common.Tests
 
         private static int RedReadoutPixels(Viewer viewer)
         {
-            var shot = viewer.Screenshot();
-            return Enumerable.Range(0, 150 * 85).Select(i => shot.GetPixel(i % 150, i / 150)).Count(c => c.R > 200 && c.G < 60 && c.B < 60);
+            using (var shot = viewer.Screenshot())
+            {
+                return Enumerable.Range(0, 150 * 85).Select(i => shot.GetPixel(i % 150, i / 150)).Count(c => c.R > 200 && c.G < 60 && c.B < 60);
+            }
         }
 
         private sealed class BoxPainter : VncClientControlDrawBase

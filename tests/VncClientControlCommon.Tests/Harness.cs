@@ -138,7 +138,13 @@ namespace Keyence.AR.VncClient.Common.Tests
         /// <summary>Waits until the screen shows, at point, a pixel that matches.</summary>
         public bool Shows(Point point, Func<Color, bool> match)
         {
-            return WaitFor(() => match(Screenshot().GetPixel(point.X, point.Y)));
+            return WaitFor(() =>
+            {
+                using (var shot = Screenshot())
+                {
+                    return match(shot.GetPixel(point.X, point.Y));
+                }
+            });
         }
 
         public Bitmap Screenshot()
