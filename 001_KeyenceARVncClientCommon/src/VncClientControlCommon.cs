@@ -324,22 +324,29 @@ namespace Keyence.AR.VncClient.Common {
 				}
 
 				// _srvConnections is static, so it counts registrations across all instances,
-				// under this instance's lock.
-				if (_srvConnections == 0) {
-					if (!VncClientLib.InitWinSock()) {
-						return false;
+				// under a lock shared by all instances.
+				lock (_srvConnectionsLock) {
+					if (_srvConnections == 0) {
+						if (!VncClientLib.InitWinSock()) {
+							return false;
+						}
 					}
-				}
 
-				_srvConnections++;
+					_srvConnections++;
+				}
 				_isRegistered = true;
 			} finally {
 				Monitor.Exit(_syncDataLock);
 			}
 
-			// The head is registered outside the lock. The instance is already counted as
-			// registered even if this call returns false.
-			return _hVncClient.RegisterHead();
+			// The head is registered outside the lock. When this fails, the registration is
+			// undone, so a later call tries again.
+			if (!_hVncClient.RegisterHead()) {
+				UnregisterHead();
+				return false;
+			}
+
+			return true;
 		}
 
 		//ヘッドを解除する
@@ -357,10 +364,12 @@ namespace Keyence.AR.VncClient.Common {
 
 				// WinSock is shut down only when the last registered instance in the process
 				// unregisters.
-				if (0 < _srvConnections) {
-					_srvConnections--;
-					if (_srvConnections == 0) {
-						VncClientLib.FinishWinSock();
+				lock (_srvConnectionsLock) {
+					if (0 < _srvConnections) {
+						_srvConnections--;
+						if (_srvConnections == 0) {
+							VncClientLib.FinishWinSock();
+						}
 					}
 				}
 
@@ -652,7 +661,11 @@ namespace Keyence.AR.VncClient.Common {
 				float controlRatio = GetRatioToControl(VncDisplayScale);
 				// Display pixels are turned into image pixels by dividing by the ratio. For
 				// example, a 10 px drag at ratio 0.5 moves the view 20 image px. A ratio of 0
-				// gives infinite offsets.
+				// (no image, or a failed calculation) leaves the viewport unchanged.
+				if (controlRatio <= 0) {
+					return;
+				}
+
 				PointF moveImageOffset = new PointF((float)moveDisplayOffset.X / controlRatio, (float)moveDisplayOffset.Y / controlRatio);
 				MoveViewportAreaImageCoord(moveImageOffset);
 			} catch (ArgumentOutOfRangeException) {
@@ -920,8 +933,10 @@ namespace Keyence.AR.VncClient.Common {
 		}
 
 		void _vncClient_AlternateImageUpdated(object sender, VncAlternateImageEventArgs e) {
-			// This BeginInvoke is not guarded against a missing handle or disposal the way the
-			// other notifications are.
+			if (_isDisposed || !IsHandleCreated) {
+				return;
+			}
+
 			BeginInvoke(new Action<VncAlternateImageEventArgs>(NotifyAlternateUpdated), e);
 		}
 
@@ -1044,6 +1059,8 @@ namespace Keyence.AR.VncClient.Common {
 		private bool _pendingAutoInvalidate;
 
 		private static int _srvConnections;
+
+		private static readonly object _srvConnectionsLock = new object();
 
 		private VncClientControlDisplayInfo _drawDispInfo;
 		private VncClientLibDispInfo _drawLibDispInfo;

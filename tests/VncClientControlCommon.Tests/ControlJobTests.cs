@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Linq;
+using System.Net;
 using Xunit;
 
 namespace Keyence.AR.VncClient.Common.Tests
@@ -167,6 +168,18 @@ namespace Keyence.AR.VncClient.Common.Tests
 
                 viewer.Control.SetAlternateImage(still);
                 Assert.True(viewer.Shows(SquareCenter, Viewer.Dark));
+            }
+
+            // A control with no window yet drops the notice and keeps its connection.
+            using (var reader = new Reader(Reader.Image(false)))
+            using (var hidden = new VncClientControlCommon { IsEnabledGetAlternateImage = true, IPAddress = IPAddress.Loopback, PortNumber = reader.Port })
+            {
+                Assert.True(hidden.RegisterHead());
+                Assert.True(hidden.Start());
+                Assert.True(Viewer.WaitFor(() => hidden.ImageSize.Width > 0));
+                Viewer.Pump(200);
+
+                Assert.True(hidden.IsConnected);
             }
         }
 

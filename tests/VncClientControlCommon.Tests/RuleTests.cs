@@ -36,6 +36,19 @@ namespace Keyence.AR.VncClient.Common.Tests
                 Assert.Equal(new PointF(237.5f, 82.5f), CoordinateConverter.ConvertImageToClient(point, ImageSize, info, RotateFlipType.Rotate270FlipNone));
                 Assert.Equal(PointF.Empty, CoordinateConverter.ConvertImageToClient(point, ImageSize, info, RotateFlipType.RotateNoneFlipX));
             }
+
+            // Zoomed 2x on the bottom right: viewport (160, 120, 160, 120), past a 200x150 image's edges, is taken as (40, 30) like frames.
+            using (var zoomed = new VncClientControlCommon { Size = ImageSize })
+            {
+                zoomed.MakeBlankImage(new Rectangle(Point.Empty, ImageSize), VncImageBinningType.Binning1);
+                zoomed.SetScale(VncDisplayScale.DisplayScale2, new Point(320, 240));
+                var info = new VncClientControlDisplayInfo(zoomed);
+                var image = new Size(200, 150);
+
+                var frame = CoordinateConverter.CalcDrawFrameRectangle(new RectangleF(100, 100, 20, 20), image, new Rectangle(Point.Empty, image), info);
+                Assert.Equal(new PointF(120, 140), frame.Location);
+                Assert.Equal(frame.Location, CoordinateConverter.ConvertImageToClient(new PointF(100, 100), image, info));
+            }
         }
 
         [Fact]
@@ -95,12 +108,16 @@ namespace Keyence.AR.VncClient.Common.Tests
         [Fact]
         public void SocketLayerIsFinishedOnlyByTheLastRegisteredControl()
         {
-            using (var first = new VncClientControlCommon { IPAddress = IPAddress.Loopback, PortNumber = Reader.FreePort() })
+            using (var first = new VncClientControlCommon())
             using (var last = new VncClientControlCommon { IPAddress = IPAddress.Loopback, PortNumber = Reader.FreePort() })
             {
                 var client = new VncClientLib { IPAddress = IPAddress.Loopback, PortNumber = Reader.FreePort() };
                 client.RegisterHead();
+                Assert.False(first.RegisterHead());
+                first.IPAddress = IPAddress.Loopback;
+                first.PortNumber = Reader.FreePort();
                 Assert.True(first.RegisterHead());
+                Assert.True(first.Start());
                 Assert.True(last.RegisterHead());
 
                 first.UnregisterHead();

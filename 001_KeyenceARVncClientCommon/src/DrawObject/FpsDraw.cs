@@ -122,6 +122,11 @@ namespace Keyence.AR.VncClient.Common.DrawObject
         /// <param name="e">描画用のイベント引数</param>
         private void DrawFpsToClientArea(VncClientControlDrawEventArgs e)
         {
+            if (e.Graphics == null)
+            {
+                return;
+            }
+
             var g = e.Graphics;
 
             // A timestamp is recorded on every repaint, so the rate measures how often this
