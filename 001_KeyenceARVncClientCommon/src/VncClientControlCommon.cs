@@ -334,6 +334,7 @@ namespace Keyence.AR.VncClient.Common {
 
 					_srvConnections++;
 				}
+
 				_isRegistered = true;
 			} finally {
 				Monitor.Exit(_syncDataLock);
