@@ -80,12 +80,10 @@ namespace Keyence.AR.VncClient.Common
             // is returned instead.
             if (ratio <= 0) return PointF.Empty; // 比率が取得できない場合は空の座標を返す。Vnc処理が完了する前にパターン選択を選択して設置した場合に発生する可能性がある。
 
+            // 範囲内に正規化する
             // The viewport is shifted inside the image, as CalcDrawFrameRectangle does, so points
             // and frames use the same offset.
-            var viewPoint = new Rectangle(Point.Empty, imageSize);
-
-            // 範囲内に正規化する
-            var viewPortCompensate = NormalizeRectangle(ctrlInfo.ViewPortArea, viewPoint);
+            var viewPortCompensate = NormalizeRectangle(ctrlInfo.ViewPortArea, imageSize);
             var drawArea = CalcDrawArea(GetRotatedImageSize(rotateFlipType, imageSize), ctrlInfo.Size, ctrlInfo.DispScale); // 画像描画領域。
 
             return GetDrawPoint(rotateFlipType, pointer, viewPortCompensate, ratio, drawArea);
