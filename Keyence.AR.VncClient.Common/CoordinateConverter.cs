@@ -104,13 +104,13 @@ namespace Keyence.AR.VncClient.Common
             return imageSize;
         }
 
-        private static PointF GetDrawPoint(RotateFlipType rotateFlipType, PointF targetPoint, RectangleF currentViewPoint,
+        private static PointF GetDrawPoint(RotateFlipType rotateFlipType, PointF targetPoint, RectangleF viewPortArea,
                                             float ratio, RectangleF drawArea)
         {
             // The offset from the viewport origin is scaled before rotating, so each case only
             // reflects these control-space lengths inside the draw area.
-            var viewX = (targetPoint.X - currentViewPoint.X) * ratio;
-            var viewY = (targetPoint.Y - currentViewPoint.Y) * ratio;
+            var viewX = (targetPoint.X - viewPortArea.X) * ratio;
+            var viewY = (targetPoint.Y - viewPortArea.Y) * ratio;
 
             switch (rotateFlipType)
             {

@@ -46,7 +46,7 @@ namespace Keyence.AR.VncClient.Common {
 			// The overlay objects must be attached before any paint. UpdateView handlers then run
 			// in the order code frame, then grid, and the FPS overlay is drawn on the separate
 			// info layer.
-			AttachDrawObejct();
+			AttachDrawObject();
 
 			// The client needs a client rectangle before the first paint. DrawClientAreaImpl
 			// refreshes this value on every paint afterwards.
@@ -306,7 +306,7 @@ namespace Keyence.AR.VncClient.Common {
 				UpdateView?.Invoke(this, eventData);
 			}
 		}
-		private void AttachDrawObejct() {
+		private void AttachDrawObject() {
 			UpdateView += _codeFrameDraw.OnUpdateView;
 			UpdateView += _gridFrameDraw.OnUpdateView;
 			UpdateViewInfoLayer += _fpsDraw.OnUpdateView;
@@ -975,11 +975,11 @@ namespace Keyence.AR.VncClient.Common {
 		protected override void WndProc(ref Message m) {
 			// When this message is seen, a left mouse-up is raised at the current cursor position,
 			// so any drag or operation in progress ends.
-			const int WM_EXITMANUAL = 0x001F;
+			const int WM_CANCELMODE = 0x001F;
 
 			base.WndProc(ref m);
 
-			if (m.Msg == WM_EXITMANUAL) {
+			if (m.Msg == WM_CANCELMODE) {
 				Point pos = PointToClient(Control.MousePosition);
 				OnMouseUp(new MouseEventArgs(MouseButtons.Left, 0, pos.X, pos.Y, 0));
 			}

@@ -260,14 +260,14 @@ namespace Keyence.AR.VncClient.Common
             // codes from an earlier frame.
             this._codeList = null;
 
-            var code1List = vncLib.GetCodeList();
-            if (code1List.Count == 0)
+            var codeList = vncLib.GetCodeList();
+            if (codeList.Count == 0)
             {
                 return;
             }
 
             this._codeList = new List<VncCodePosition>();
-            foreach (var position in code1List)
+            foreach (var position in codeList)
             {
                 // Each position is copied into a new object so the snapshot does not share entries
                 // with the library's list after the lock is released.

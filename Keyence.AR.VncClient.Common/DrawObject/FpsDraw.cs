@@ -39,7 +39,7 @@ namespace Keyence.AR.VncClient.Common.DrawObject
         /// <summary>FPSカウンター</summary>
         protected Stopwatch _fpsCounter = new Stopwatch();
         /// <summary>描画を実施した時間</summary>
-        protected List<long> _drawindTimeCollection = new List<long>();
+        protected List<long> _drawingTimeCollection = new List<long>();
 
         /// <summary>
         /// <see cref="FpsDraw"/> クラスの
@@ -83,7 +83,7 @@ namespace Keyence.AR.VncClient.Common.DrawObject
         }
 
         /// <summary>
-        /// Reset clears the elapsed time but not _drawindTimeCollection, so old timestamps stay in
+        /// Reset clears the elapsed time but not _drawingTimeCollection, so old timestamps stay in
         /// the window until they are pushed out.
         /// </summary>
         public void StartCounter()
@@ -131,27 +131,27 @@ namespace Keyence.AR.VncClient.Common.DrawObject
 
             // A timestamp is recorded on every repaint, so the rate measures how often this
             // painter is called while enabled.
-            this._drawindTimeCollection.Add(this._fpsCounter.ElapsedMilliseconds);
+            this._drawingTimeCollection.Add(this._fpsCounter.ElapsedMilliseconds);
 
             // Keeps 11 timestamps, which span 10 intervals; with 10 intervals over 500 ms, fps =
             // 1000 * 10 / 500 = 20.
-            while (this._drawindTimeCollection.Count > FPS_MOVING_AVERAGE_COUNT + 1)
+            while (this._drawingTimeCollection.Count > FPS_MOVING_AVERAGE_COUNT + 1)
             {
-                this._drawindTimeCollection.RemoveAt(0);
+                this._drawingTimeCollection.RemoveAt(0);
             }
 
             double elapsedTime = 0;
             double calcFps = 0;
-            if (this._drawindTimeCollection.Count > 0)
+            if (this._drawingTimeCollection.Count > 0)
             {
-                elapsedTime = (double)(this._drawindTimeCollection[this._drawindTimeCollection.Count - 1] - this._drawindTimeCollection[0]);
+                elapsedTime = (double)(this._drawingTimeCollection[this._drawingTimeCollection.Count - 1] - this._drawingTimeCollection[0]);
             }
 
             // A single sample or equal timestamps give an elapsed time of 0; the rate then stays 0
             // instead of dividing by zero.
             if (elapsedTime > 0)
             {
-                calcFps = (TIME_CONVERSION_FACTOR * (this._drawindTimeCollection.Count - 1)) / elapsedTime;
+                calcFps = (TIME_CONVERSION_FACTOR * (this._drawingTimeCollection.Count - 1)) / elapsedTime;
             }
 
             // The smaller of the local repaint rate and the library's reported rate is shown, so
