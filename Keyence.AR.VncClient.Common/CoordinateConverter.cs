@@ -169,7 +169,7 @@ namespace Keyence.AR.VncClient.Common
                 throw new ArgumentOutOfRangeException(string.Empty);
             }
 
-            return ScaleRatioTable[(displayScale)];
+            return ScaleRatioTable[displayScale];
         }
 
         /// <summary>
@@ -274,8 +274,7 @@ namespace Keyence.AR.VncClient.Common
         /// </summary>
         public static RectangleF NormalizeRectangle(RectangleF rect, Rectangle maxRect)
         {
-            var maxRectangle = (RectangleF)maxRect;
-            return NormalizeRectangle(rect, maxRectangle);
+            return NormalizeRectangle(rect, (RectangleF)maxRect);
         }
 
         /// <summary>

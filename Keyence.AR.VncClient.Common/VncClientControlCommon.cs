@@ -475,7 +475,7 @@ namespace Keyence.AR.VncClient.Common {
 		}
 
 		//画像のないモードで起動するための画像生成
-		public void MakeBlankImage(System.Drawing.Rectangle rect, VncImageBinningType binningType) {
+		public void MakeBlankImage(Rectangle rect, VncImageBinningType binningType) {
 			_hVncClient.MakeBlankImage(rect, binningType);
 			var viewCenter = new Point(Width / 2, Height / 2);
 			UpdateViewportArea(viewCenter, _vncDisplayScale, _vncDisplayScale);
@@ -627,7 +627,7 @@ namespace Keyence.AR.VncClient.Common {
 				// returns PointF.Empty.
 				var displayInfo = new VncClientControlDisplayInfo(this);
 				return CoordinateConverter.ConvertClientToImage(pointer, _hVncClient.ImageSize, displayInfo);
-			} catch (System.ArgumentOutOfRangeException) {
+			} catch (ArgumentOutOfRangeException) {
 			} finally {
 				Monitor.Exit(_syncDataLock);
 			}
@@ -648,9 +648,9 @@ namespace Keyence.AR.VncClient.Common {
 		private RectangleF NormalizeRectangle(RectangleF rect) {
 			RectangleF result = rect;
 			try {
-				System.Drawing.Size enableImageSize = _hVncClient.ImageRectangle.Size;
+				Size enableImageSize = _hVncClient.ImageRectangle.Size;
 				result = CoordinateConverter.NormalizeRectangle(result, enableImageSize);
-			} catch (System.ArgumentOutOfRangeException) { }
+			} catch (ArgumentOutOfRangeException) { }
 
 			return result;
 
@@ -667,7 +667,7 @@ namespace Keyence.AR.VncClient.Common {
 					return;
 				}
 
-				PointF moveImageOffset = new PointF((float)moveDisplayOffset.X / controlRatio, (float)moveDisplayOffset.Y / controlRatio);
+				PointF moveImageOffset = new PointF(moveDisplayOffset.X / controlRatio, moveDisplayOffset.Y / controlRatio);
 				MoveViewportAreaImageCoord(moveImageOffset);
 			} catch (ArgumentOutOfRangeException) {
 			} finally {
@@ -687,7 +687,6 @@ namespace Keyence.AR.VncClient.Common {
 		//スケールを変更するメソッド
 		public void UpdateViewportArea(Point point, VncDisplayScale oldScale, VncDisplayScale newScale) {
 			var viewPort = NormalizeRectangle(ViewportArea);
-			RectangleF newViewport;
 			float oldViewRatio;
 			float newViewRatio;
 			try {
@@ -804,7 +803,7 @@ namespace Keyence.AR.VncClient.Common {
 			// For 90 and 270 degree rotation, width and height are swapped so the draw area fits
 			// the rotated image.
 			if (flip == RotateFlipType.Rotate90FlipNone || flip == RotateFlipType.Rotate270FlipNone) {
-				return new Size(rectangle.Size.Height, rectangle.Size.Width); ;
+				return new Size(rectangle.Size.Height, rectangle.Size.Width);
 			}
 			return rectangle.Size;
 		}

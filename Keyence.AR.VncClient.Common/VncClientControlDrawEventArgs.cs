@@ -271,15 +271,14 @@ namespace Keyence.AR.VncClient.Common
             {
                 // Each position is copied into a new object so the snapshot does not share entries
                 // with the library's list after the lock is released.
-                var temp = new VncCodePosition
+                this._codeList.Add(new VncCodePosition
                     {
                         Point1 = position.Point1,
                         Point2 = position.Point2,
                         Point3 = position.Point3,
                         Point4 = position.Point4,
                         PointCenter = position.PointCenter
-                    };
-                this._codeList.Add(temp);
+                    });
             }
         }
     }

@@ -50,7 +50,7 @@ namespace Keyence.AR.VncClient.Common.DrawObject
         {
             // The font is derived from the control's font at construction and does not follow
             // later font changes.
-            this._fpsFont = new Font(ctrl.Font, FontStyle.Bold);
+            this._fpsFont = new Font(ctrl.Font, FPS_DRAW_FONT_STYLE);
         }
 
         /// <summary>
@@ -144,7 +144,7 @@ namespace Keyence.AR.VncClient.Common.DrawObject
             double calcFps = 0;
             if (this._drawingTimeCollection.Count > 0)
             {
-                elapsedTime = (double)(this._drawingTimeCollection[this._drawingTimeCollection.Count - 1] - this._drawingTimeCollection[0]);
+                elapsedTime = this._drawingTimeCollection[this._drawingTimeCollection.Count - 1] - this._drawingTimeCollection[0];
             }
 
             // A single sample or equal timestamps give an elapsed time of 0; the rate then stays 0
