@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Keyence.AR.VncClient.Common.Tests
 {
-    /// <summary>The rules the jobs rest on: coordinate mapping, rotation and the socket layer's count.</summary>
+    /// <summary>The rules the control rests on: coordinate mapping, rotation and the socket layer's count.</summary>
     public class RuleTests
     {
         private static readonly Size ImageSize = new Size(320, 240);

@@ -5,8 +5,8 @@ using Xunit;
 
 namespace Keyence.AR.VncClient.Common.Tests
 {
-    /// <summary>Jobs 3 to 11, each through the control as a caller uses it, against the reader stand-in.</summary>
-    public class ControlJobTests
+    /// <summary>What the control does, each through the control as a caller uses it, against the reader stand-in.</summary>
+    public class ControlTests
     {
         private static readonly Point SquareCenter = new Point(210, 170);
 
