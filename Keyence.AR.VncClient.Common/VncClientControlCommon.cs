@@ -786,7 +786,7 @@ namespace Keyence.AR.VncClient.Common {
 				CoordinateConverter.CalcSrcArea(libdispInfo.ImageRectangle, libdispInfo.BinningRatio, displayInfo.ViewPortArea),
 				CoordinateConverter.CalcDrawArea(libdispInfo.ImageRectangle.Size, displayInfo.Size, displayInfo.DispScale));
 			_hVncLibDraw.SetRotatedDrawImageRecatngl(
-				CoordinateConverter.CalcDrawArea(GetImageSize(libdispInfo.ImageRectangle), displayInfo.Size, displayInfo.DispScale),
+				CoordinateConverter.CalcDrawArea(GetRotatedImageSize(libdispInfo.ImageRectangle), displayInfo.Size, displayInfo.DispScale),
 				_rotateAngle.RotateFlipType);
 			// A snapshot is taken for the draw callbacks that Draw triggers, so handlers see the
 			// same state that was used to lay out this frame.
@@ -798,7 +798,7 @@ namespace Keyence.AR.VncClient.Common {
 			_hVncLibDraw.Draw(Handle);
 		}
 
-		Size GetImageSize(Rectangle rectangle) {
+		Size GetRotatedImageSize(Rectangle rectangle) {
 			var flip = _rotateAngle.RotateFlipType;
 			// For 90 and 270 degree rotation, width and height are swapped so the draw area fits
 			// the rotated image.

@@ -85,7 +85,7 @@ namespace Keyence.AR.VncClient.Common.DrawObject
             // 横線(上半分)
             for (start = (imageSize.Height / 2f) - 1; 0 < start; start -= GRID_WIDTH)
             {
-                this.DrawHorizonGrid(
+                this.DrawHorizontalGrid(
                     e,
                     GRID_COLOR_AUXILIARY_LINE,
                     penWidth,
@@ -96,7 +96,7 @@ namespace Keyence.AR.VncClient.Common.DrawObject
             // 横線(下半分)
             for (end = imageSize.Height / 2f; end < imageSize.Height; end += GRID_WIDTH)
             {
-                this.DrawHorizonGrid(
+                this.DrawHorizontalGrid(
                     e,
                     GRID_COLOR_AUXILIARY_LINE,
                     penWidth,
@@ -132,7 +132,7 @@ namespace Keyence.AR.VncClient.Common.DrawObject
             var centerHeight = imageSize.Height / 2f;
 
             // 横線(center線)
-            this.DrawHorizonGrid(
+            this.DrawHorizontalGrid(
                 e,
                 GRID_COLOR_CENTER_LINE,
                 penWidth * 2,
@@ -175,7 +175,7 @@ namespace Keyence.AR.VncClient.Common.DrawObject
         /// <param name="penWidth">罫線の幅</param>
         /// <param name="start">線の始点</param>
         /// <param name="end">線の終点</param>
-        private void DrawHorizonGrid(VncClientControlDrawEventArgs e, Color drawColor, float penWidth, PointF start, PointF end)
+        private void DrawHorizontalGrid(VncClientControlDrawEventArgs e, Color drawColor, float penWidth, PointF start, PointF end)
         {
             var imageSize = e.LibDispInfo.ImageRectangle.Size;
             var newStart = CoordinateConverter.ConvertImageToClient(start, imageSize, e.DispInfo, RotateFlipType.RotateNoneFlipNone);
